@@ -1,4 +1,10 @@
 .PHONY: test
 
-test:
-	dotnet test tests
+SHIM := $(CURDIR)/build/ptyline.so
+
+$(SHIM): stubs/ptyline.c
+	mkdir -p build
+	cc -shared -fPIC -o $@ $< -ldl
+
+test: $(SHIM)
+	LD_PRELOAD=$(SHIM) dotnet test tests

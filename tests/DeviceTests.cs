@@ -1,0 +1,144 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using JalviLix;
+using LORECaBL;
+using Stubs;
+using Xunit;
+
+public class DeviceTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("tmt").FullName;
+    private readonly TmtDevice device;
+    private readonly SelvedexTMT tmt = new SelvedexTMT();
+
+    public DeviceTests()
+    {
+        string port = Path.Combine(dir, "COM5");
+        device = new TmtDevice(port, 1201, 4711, 2, 3, 4);
+        Environment.SetEnvironmentVariable("PNP_ENTITIES", "Prolific USB-to-Serial Comm Port (" + port + ")");
+        DataAccesscs.DataPath = Path.Combine(dir, "TMT.db");
+        Assert.Equal(0, tmt.Initialization(0));
+    }
+
+    public void Dispose()
+    {
+        LetTheHandlerFinish();
+        tmt.Close();
+        device.Dispose();
+        Environment.SetEnvironmentVariable("PNP_ENTITIES", null);
+        Directory.Delete(dir, true);
+    }
+
+    private static void WaitFor(Func<bool> condition)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!condition() && watch.ElapsedMilliseconds < 5000)
+            Thread.Sleep(20);
+        Assert.True(condition());
+    }
+
+    // The library's handler reads a reply 150 ms after it came and clears its input after it has
+    // answered D0 or D2: a reply asked for before then is lost, and a port closed before then makes
+    // the handler throw, which ends the process.
+    private static void LetTheHandlerFinish()
+    {
+        Thread.Sleep(500);
+    }
+
+    [Fact]
+    public void ReadManuInfo_FillsTheIdentityAndDetectsTheDevice()
+    {
+        long type = -5;
+        Assert.Equal(-1, tmt.Set_Detect_type(ref type));
+        Assert.Equal(0, type);
+        Assert.Equal(0, tmt.Read_MANU_INFO());
+        WaitFor(() => tmt.ReceiveID_Finished);
+        Assert.Equal(1201, tmt.selvedexConfig[0].MANF_ID);
+        Assert.Equal(4711, tmt.selvedexConfig[0].MANF_reserve_1);
+        Assert.True(tmt.timerSeriesID.Enabled);
+        Assert.Equal(0, tmt.Set_Detect_type(ref type));
+        Assert.Equal(15, type);
+    }
+
+    [Fact]
+    public void LoadConfig_WritesTheValuesThatReadConfigBringsBack()
+    {
+        SelvedexConfig config = new SelvedexConfig(0) { number_of_programs = 3, Now_Program = 2 };
+        config.Ampower = new[] { 84, 70, 60, 90 };
+        config.MidFre = new[] { 5, 10, 15, 20 };
+        Assert.Equal(0, tmt.Load_Config(config));
+        WaitFor(() => device.Config[1] == 3);
+        LetTheHandlerFinish();
+        Assert.Equal(new[] { 2, 3 }, device.Config.Take(2));
+        Assert.Equal(new[] { 4204262, 838860, 265271, 8388607 }, device.Config.Skip(9).Take(4));
+        Assert.Equal(config.MidFre, device.Config.Skip(17).Take(4));
+
+        bool ran = false;
+        tmt.configthreading = new Thread(() => ran = true);
+        Assert.Equal(0, tmt.Read_Config());
+        WaitFor(() => ran);
+        Assert.True(tmt.ReadConfig_Finished);
+        Assert.Equal(new[] { 2, 3 }, new[] { tmt.selvedexConfig[0].Now_Program, tmt.selvedexConfig[0].number_of_programs });
+        Assert.Equal(config.Ampower, tmt.selvedexConfig[0].Ampower);
+        Assert.Equal(config.MidFre, tmt.selvedexConfig[0].MidFre);
+
+        config.Now_Program = 7;
+        tmt.Load_Config(config);
+        WaitFor(() => device.Config[0] == 7);
+        LetTheHandlerFinish();
+        ran = false;
+        tmt.configthreading = new Thread(() => ran = true);
+        tmt.Read_Config();
+        WaitFor(() => ran);
+        Assert.Equal(0, tmt.selvedexConfig[0].Now_Program);
+
+        Assert.Equal(1, new SelvedexTMT().Read_Config());
+    }
+
+    [Fact]
+    public void LoadTMTFre_SendsTheLevelsToTheDevice()
+    {
+        tmt.Load_TMTFre(0, 0, 0, 0, Enumerable.Range(0, 256).Select(i => i % 2 == 0 ? 70 : 90).ToArray());
+        WaitFor(() => device.Spectrum[0] != TmtDevice.Hex7FFFFF);
+        Assert.Equal(838860, device.Spectrum[0]);
+        Assert.Equal(8388607, device.Spectrum[1]);
+        Assert.Equal(tmt.PointdB, device.Spectrum);
+    }
+
+    [Fact]
+    public void Locks_ReachTheDevice()
+    {
+        Assert.Equal(0, tmt.Lock_Fre_Gain());
+        Assert.Equal(0, tmt.Lock_All());
+        WaitFor(() => device.FreGainLocked && device.AllLocked);
+    }
+
+    [Fact]
+    public void Sound_PlaysTheToneAndTheAnswerStopsTheRepeat()
+    {
+        Assert.Equal(0, tmt.AudionMeterOpen());
+        WaitFor(() => device.MeterOn);
+        tmt.RepeatAudionMeterParam_send = true;
+        tmt.soundTimer.Enabled = true;
+        Assert.Equal(0, tmt.SoundTitle());
+        Assert.Equal(0, tmt.Sound(1000, 70, 500));
+        WaitFor(() => device.Tone != null);
+        Assert.Equal(new[] { 1000, 83886, 500 }, device.Tone);
+        WaitFor(() => !tmt.RepeatAudionMeterParam_send);
+        Assert.False(tmt.soundTimer.Enabled);
+        Assert.Equal(0, tmt.AudionMeterClose());
+        WaitFor(() => !device.MeterOn);
+    }
+
+    [Fact]
+    public void Close_ClosesThePort()
+    {
+        tmt.Lock_All();
+        Assert.True(tmt.sp.IsOpen);
+        tmt.Close();
+        Assert.False(tmt.sp.IsOpen);
+    }
+}
