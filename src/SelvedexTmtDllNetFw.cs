@@ -586,13 +586,12 @@ namespace JalviLix
         public void PointDive(int StartIndex, int Length, int[] ResValue, ref int FreValue)
         {
             float result = 0;
-            for (int i = StartIndex; i < Length; i++)
+            for (int i = StartIndex; i < StartIndex + Length; i++)
             {
                 result += ResValue[i];
             }
             // Because of the precedence of the cast, the sum is truncated to int first and then
-            // divided by Length, which is the end index, not the count. With StartIndex i and
-            // Length 1, the loop runs only when i is 0.
+            // divided by Length, the count of values.
             FreValue = (int)result / Length;
 
         }

@@ -109,6 +109,19 @@ public class DeviceTests : IDisposable
     }
 
     [Fact]
+    public void ReadFreGain_ReadsTheSpectrumBack()
+    {
+        int[] beq = Enumerable.Range(0, 256).Select(i => 40 + i % 50).ToArray();
+        tmt.Load_TMTFre(0, 0, 0, 0, beq);
+        WaitFor(() => device.Spectrum[0] != TmtDevice.Hex7FFFFF);
+        LetTheHandlerFinish();
+        int[] before = tmt.data;
+        Assert.Equal(1, tmt.Read_Fre_Gain());
+        WaitFor(() => tmt.data != before);
+        Assert.Equal(beq.Select(v => v - 50), tmt.data);
+    }
+
+    [Fact]
     public void Locks_ReachTheDevice()
     {
         Assert.Equal(0, tmt.Lock_Fre_Gain());
