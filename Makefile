@@ -1,4 +1,4 @@
-.PHONY: test
+.PHONY: test example
 
 SHIM := $(CURDIR)/build/ptyline.so
 
@@ -8,3 +8,6 @@ $(SHIM): stubs/ptyline.c
 
 test: $(SHIM)
 	LD_PRELOAD=$(SHIM) dotnet test tests
+
+example: $(SHIM)
+	LD_PRELOAD=$(SHIM) dotnet run --project example
