@@ -28,6 +28,8 @@ public class LibraryTests : IDisposable
         SelvedexTMT tmt = new SelvedexTMT();
         Assert.Equal(0, tmt.Initialization(0));
         Assert.Equal(port, tmt.sp.PortName);
+        Assert.Equal(0, tmt.Set_interface_type(6));
+        Assert.Equal(-1, tmt.Set_interface_type(1));
 
         Environment.SetEnvironmentVariable("PNP_ENTITIES", "Communications Port (COM1)");
         Assert.Equal(-1, new SelvedexTMT().Initialization(0));
