@@ -417,9 +417,8 @@ namespace JalviLix
             {
                 if (StrRecive.Length >= 2)
                 {
-                    // The first byte, as two hex characters, selects the frame type. An unknown
-                    // prefix is never cleared, so StrRecive keeps growing until the next
-                    // Initialization call or a matching prefix.
+                    // The first byte, as two hex characters, selects the frame type. Text with an
+                    // unknown prefix is dropped.
                     switch (StrRecive.Substring(0, 2))
                     {
 
@@ -487,7 +486,9 @@ namespace JalviLix
                             RepeatAudionMeterParam_send = false;
                             soundTimer.Enabled = false;
                             break;
-                      
+                        default:
+                            StrRecive = string.Empty;
+                            break;
 
                     }
                 }

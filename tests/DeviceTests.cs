@@ -61,6 +61,12 @@ public class DeviceTests : IDisposable
         Assert.True(tmt.timerSeriesID.Enabled);
         Assert.Equal(0, tmt.Set_Detect_type(ref type));
         Assert.Equal(15, type);
+
+        device.Send(0x00);  // a stray byte on the line
+        LetTheHandlerFinish();
+        device.Identity[1] = 4712;
+        tmt.Read_MANU_INFO();
+        WaitFor(() => tmt.selvedexConfig[0].MANF_reserve_1 == 4712);
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the TMT noise device on its USB serial adapter: a pseudo-terminal whose other side is
 // linked at the path given to the constructor (it must contain "COM"), answering the device protocol
 // from a background thread. Values are 3 bytes, most significant first; a frame to the library is its
-// header byte, the values and one trailing byte. What it was sent stays readable for tests.
+// header byte, the values and one trailing byte. What it was sent stays readable for tests, and a
+// test can put a byte of its own on the line with Send.
 using System;
 using System.IO;
 using System.Linq;
@@ -90,7 +91,7 @@ namespace Stubs
             return values;
         }
 
-        private void Send(byte header, int[] values = null)
+        public void Send(byte header, int[] values = null)
         {
             byte[] frame = values == null ? new[] { header } : new byte[values.Length * 3 + 2];
             frame[0] = header;
