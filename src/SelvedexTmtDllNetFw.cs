@@ -437,9 +437,10 @@ namespace JalviLix
                             ReceiveConfig(StrRecive, ref selvedexConfig[RL]);
                             StrRecive = string.Empty;
                             ReadConfig_Finished = true;
-                            // configthreading must have been assigned and not yet started. A
-                            // Thread can be started only once, so a second f1 reply throws here.
-                            configthreading.Start();
+                            // configthreading is started only when it has been assigned and not
+                            // yet started, as a Thread can be started only once.
+                            if (configthreading?.ThreadState == ThreadState.Unstarted)
+                                configthreading.Start();
 
                             break;
 

@@ -95,11 +95,8 @@ public class DeviceTests : IDisposable
         tmt.Load_Config(config);
         WaitFor(() => device.Config[0] == 7);
         LetTheHandlerFinish();
-        ran = false;
-        tmt.configthreading = new Thread(() => ran = true);
-        tmt.Read_Config();
-        WaitFor(() => ran);
-        Assert.Equal(0, tmt.selvedexConfig[0].Now_Program);
+        tmt.Read_Config();  // configthreading has run already
+        WaitFor(() => tmt.selvedexConfig[0].Now_Program == 0);
 
         Assert.Equal(1, new SelvedexTMT().Read_Config());
     }
