@@ -278,8 +278,8 @@ namespace JalviLix
                     {
                         sp.PortName = sName[RL];
                     }
-                    // COM1 is treated as not being the device.
-                    if (sName[RL] == "COM1" || sName[RL] == ""||sName[RL]==null)
+                    // No USB-to name, or COM1, is treated as not being the device.
+                    if (s != 0 || sName[RL] == "COM1" || sName[RL] == ""||sName[RL]==null)
                     {
                         sp.Close();
                         s = -1;

@@ -33,6 +33,8 @@ public class LibraryTests : IDisposable
 
         Environment.SetEnvironmentVariable("PNP_ENTITIES", "Communications Port (COM1)");
         Assert.Equal(-1, new SelvedexTMT().Initialization(0));
+        Environment.SetEnvironmentVariable("PNP_ENTITIES", "Communications Port (COM1);Communications Port (COM3)");
+        Assert.Equal(-1, new SelvedexTMT().Initialization(0));
         Environment.SetEnvironmentVariable("PNP_ENTITIES", null);
         Assert.Equal(-1, new SelvedexTMT().Initialization(0));
     }
