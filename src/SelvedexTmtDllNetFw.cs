@@ -494,10 +494,6 @@ namespace JalviLix
                     }
                 }
             }
-            // Any bytes that arrived after the read above are dropped along with unsent output.
-            // Only what was read in this event is kept.
-            sp.DiscardInBuffer();
-            sp.DiscardOutBuffer();
         }
 
         /// <summary>
