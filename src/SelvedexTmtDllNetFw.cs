@@ -398,10 +398,12 @@ namespace JalviLix
         /// <param name="e"></param>
         public void sp_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            // Waits 150 ms so a whole reply can arrive before reading. Replies are hex-encoded and
-            // added to StrRecive, which builds up across events until a known frame is complete.
+            // Waits 150 ms so a whole reply can arrive before reading; a port closed meanwhile is left
+            // alone. Replies are hex-encoded and added to StrRecive, which builds up across events
+            // until a known frame is complete.
             string StrTemp1 = string.Empty;
             Thread.Sleep(150);
+            if (!sp.IsOpen) return;
             byte[] buf = new byte[sp.BytesToRead];
             sp.Read(buf, 0, sp.BytesToRead);
 

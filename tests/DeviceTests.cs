@@ -40,9 +40,8 @@ public class DeviceTests : IDisposable
         Assert.True(condition());
     }
 
-    // The library's handler reads a reply 150 ms after it came and clears its input after it has
-    // answered D0 or D2: a reply asked for before then is lost, and a port closed before then makes
-    // the handler throw, which ends the process.
+    // The library's handler reads what came 150 ms after a reply's first byte and takes it as one
+    // reply, answering D0 or D2 then: the next command or the end of a test waits until then.
     private static void LetTheHandlerFinish()
     {
         Thread.Sleep(500);
@@ -154,6 +153,8 @@ public class DeviceTests : IDisposable
     {
         tmt.Lock_All();
         Assert.True(tmt.sp.IsOpen);
+        device.Send(0xEE);  // an answer that the handler reads 150 ms later
+        Thread.Sleep(50);
         tmt.Close();
         Assert.False(tmt.sp.IsOpen);
     }
