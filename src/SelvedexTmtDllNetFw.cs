@@ -405,7 +405,7 @@ namespace JalviLix
             Thread.Sleep(150);
             if (!sp.IsOpen) return;
             byte[] buf = new byte[sp.BytesToRead];
-            sp.Read(buf, 0, sp.BytesToRead);
+            Array.Resize(ref buf, sp.Read(buf, 0, buf.Length));
 
             foreach (byte mybyte in buf)//转换成文本
             {
