@@ -210,6 +210,7 @@ namespace JalviLix
         #region COM Interface
         public void Initialize()
         {
+            sp.DataReceived -= new SerialDataReceivedEventHandler(sp_DataReceived);
             sp.DataReceived += new SerialDataReceivedEventHandler(sp_DataReceived);
         }
         public Thread configthreading;    //17：参数计时器
@@ -287,8 +288,9 @@ namespace JalviLix
                     }
                     sp.ReadBufferSize = 8192;
                     sp.WriteBufferSize = 8192;
-                    // Initialize also subscribes this handler. Calling both, or calling
-                    // Initialization twice, runs sp_DataReceived more than once for each reply.
+                    // Initialize also subscribes this handler. Removing it first keeps one
+                    // subscription, so sp_DataReceived runs once for each reply.
+                    sp.DataReceived -= new SerialDataReceivedEventHandler(sp_DataReceived);
                     sp.DataReceived += new SerialDataReceivedEventHandler(sp_DataReceived);
                     sp.BaudRate = 19200;
                     sp.RtsEnable = true;
