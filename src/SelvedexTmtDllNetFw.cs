@@ -525,9 +525,8 @@ namespace JalviLix
             }
             catch
             {
-
+                return 1;
             }
-            // Reports only whether the port is open. A failed write still returns 0.
             if (sp.IsOpen) return 0;
             else return 1;
         }
@@ -1064,10 +1063,11 @@ namespace JalviLix
             data[0] = HZValue;
             data[1] = (int)(Math.Pow(10, -(110 - dBValue) / 20.000) * Hex7FFFFF); //所项页的数据已经按照256/63归一化处理
             data[2] = TimeValue;
-            // Frequency, level and duration go out as three 3-byte values in that order. Write
-            // results are not checked.
+            // Frequency, level and duration go out as three 3-byte values in that order. A failed
+            // write returns -1.
             for (int i = 0; i < data.Length; ++i)
-                WriteByte(data[i]);
+                if (WriteByte(data[i]) != 0)
+                    return -1;
             if (data != null)
             {
                 return 0;
