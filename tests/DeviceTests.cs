@@ -62,7 +62,8 @@ public class DeviceTests : IDisposable
         Assert.Equal(15, type);
 
         device.Send(0x00);  // a stray byte on the line
-        LetTheHandlerFinish();
+        WaitFor(() => tmt.sp.BytesToRead == 1);
+        WaitFor(() => tmt.sp.BytesToRead == 0 && tmt.StrRecive.Length == 0);
         device.Identity[1] = 4712;
         tmt.Read_MANU_INFO();
         WaitFor(() => tmt.selvedexConfig[0].MANF_reserve_1 == 4712);
