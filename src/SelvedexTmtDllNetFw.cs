@@ -450,9 +450,9 @@ namespace JalviLix
 
                         case "f2":
                             // 70 hex characters is a 2-character header, 11 values of 6 characters
-                            // each, and 2 trailing characters. ReceiveSeriesID reads only the
-                            // first five values.
-                            if (StrRecive.Length == 70)
+                            // each, and 2 trailing characters; shorter text waits for more data.
+                            // ReceiveSeriesID reads only the first five values.
+                            if (StrRecive.Length >= 70)
                             {
                                 ReceiveSeriesID(StrRecive, ref selvedexConfig[RL]);
                                 StrRecive = string.Empty;

@@ -65,7 +65,8 @@ public class DeviceTests : IDisposable
         WaitFor(() => tmt.sp.BytesToRead == 1);
         WaitFor(() => tmt.sp.BytesToRead == 0 && tmt.StrRecive.Length == 0);
         device.Identity[1] = 4712;
-        tmt.Read_MANU_INFO();
+        device.Send(0xF2, device.Identity);  // an identity frame, and a stray byte after it
+        device.Send(0x00);
         WaitFor(() => tmt.selvedexConfig[0].MANF_reserve_1 == 4712);
     }
 
