@@ -61,13 +61,13 @@ public class DeviceTests : IDisposable
         Assert.Equal(0, tmt.Set_Detect_type(ref type));
         Assert.Equal(15, type);
 
-        device.Send(0x00);  // a stray byte on the line
-        WaitFor(() => tmt.sp.BytesToRead == 1);
-        WaitFor(() => tmt.sp.BytesToRead == 0 && tmt.StrRecive.Length == 0);
         device.Identity[1] = 4712;
         device.Send(0xF2, device.Identity);  // an identity frame, and a stray byte after it
         device.Send(0x00);
         WaitFor(() => tmt.selvedexConfig[0].MANF_reserve_1 == 4712);
+        device.Send(0x00);  // a stray byte alone
+        LetTheHandlerFinish();
+        Assert.Empty(tmt.StrRecive);
     }
 
     [Fact]
