@@ -552,7 +552,7 @@ namespace JalviLix
                 for (int j = 0; j < 3; j++)
                 {
                     // Sends one byte per write, with a 2 ms gap between bytes.
-                    byte1[0] = Byte.Parse(Convert.ToString(Convert.ToString(value[i] * 74898, 16).PadLeft(6, '0').Substring(2 * j, 2)), System.Globalization.NumberStyles.HexNumber);
+                    byte1[0] = Byte.Parse(strWrite.Substring(2 * j, 2), System.Globalization.NumberStyles.HexNumber);
                     Spwrite(byte1, byte1.Length);
                     Thread.Sleep(2);
                 }
@@ -834,12 +834,10 @@ namespace JalviLix
                 StrWrite += tempStrWrite;
             }
             int counts = StrWrite.Length / 2;
-            string[] MyStr = new string[counts];
              by = new byte[counts];
             for (int i = 0; i < counts; i++)
             {
-                MyStr[i] = Convert.ToString(StrWrite.Substring(2 * i, 2));//前2个[ab]字符
-                by[i] = Byte.Parse(MyStr[i], System.Globalization.NumberStyles.HexNumber);//十六进制转为byte
+                by[i] = Byte.Parse(StrWrite.Substring(2 * i, 2), System.Globalization.NumberStyles.HexNumber);//十六进制转为byte
             }
         }
       
@@ -861,10 +859,10 @@ namespace JalviLix
             cfg[8] = config.VC_Value[3];//B
             // Inverse of the dB mapping in ReceiveConfig: 90 dB maps to Hex7FFFFF, and 84 dB maps
             // to about half of it.
-            cfg[9] = (int)(Math.Pow(10, -(90 - config.Ampower[0]) / 20.000) * Hex7FFFFF); ;//C
-            cfg[10] = (int)(Math.Pow(10, -(90 - config.Ampower[1]) / 20.000) * Hex7FFFFF); ;//C
-            cfg[11] = (int)(Math.Pow(10, -(90 - config.Ampower[2]) / 20.000) * Hex7FFFFF); ;//C
-            cfg[12] = (int)(Math.Pow(10, -(90 - config.Ampower[3]) / 20.000) * Hex7FFFFF); ;//C
+            cfg[9] = (int)(Math.Pow(10, -(90 - config.Ampower[0]) / 20.000) * Hex7FFFFF);//C
+            cfg[10] = (int)(Math.Pow(10, -(90 - config.Ampower[1]) / 20.000) * Hex7FFFFF);//C
+            cfg[11] = (int)(Math.Pow(10, -(90 - config.Ampower[2]) / 20.000) * Hex7FFFFF);//C
+            cfg[12] = (int)(Math.Pow(10, -(90 - config.Ampower[3]) / 20.000) * Hex7FFFFF);//C
             cfg[13] = config.NoiseType[0];//D
             cfg[14] = config.NoiseType[1];//D
             cfg[15] = config.NoiseType[2];//D
@@ -1032,16 +1030,14 @@ namespace JalviLix
             // same reason as StringParam.
             string str = Convert.ToString(value, 16);//十六进制
             str = str.PadLeft(6, '0');
-            string[] mystr = new string[3];
-            byte[] test = new byte[3];
-            for (int i = 0; i < mystr.Length; i++)
+            byte[] bytes = new byte[3];
+            for (int i = 0; i < bytes.Length; i++)
             {
-                mystr[i] = Convert.ToString(str.ToString().Substring(2 * i, 2));//前2个字符
-                test[i] = Byte.Parse(mystr[i], System.Globalization.NumberStyles.HexNumber);//十六进制转为byte
+                bytes[i] = Byte.Parse(str.Substring(2 * i, 2), System.Globalization.NumberStyles.HexNumber);//十六进制转为byte
                 
             }
 
-            return Spwrite(test, test.Length);
+            return Spwrite(bytes, bytes.Length);
         }
 
         /// <summary>
