@@ -646,7 +646,6 @@ namespace JalviLix
             DataTable Dt = new DataTable();
             DataAccesscs dap = new DataAccesscs(DataAccesscs.DataPath);
             float[] freData = new float[256];
-            string strs = string.Empty;
             // If no product identifier has been read, the calibration row "3809" is used.
             // Otherwise the row is keyed by MANF_reserve_1 read through f2.
             string SeriesId = "3809";
@@ -654,22 +653,21 @@ namespace JalviLix
             {
                 SeriesId = selvedexConfig[RL].MANF_reserve_1.ToString();
             }
-            strs = "select *from TMTTable";
-            int intreutrn = dap.QueryInfo(strs, ref Dt);
+            string sql = "select *from TMTTable";
+            int result = dap.QueryInfo(sql, ref Dt);
             // A non-zero result is taken to mean the table is missing. The table is then created
             // with 256 text columns dB0..dB255 after Id and TypeName.
-            if (intreutrn != 0)
+            if (result != 0)
             {
                 string columnStr = "";
                 for (int i = 0; i < 256; i++)
                     columnStr += ", dB" + i + " Text";
-                strs = "create table TMTTable(Id AUTOINCREMENT(0,1),TypeName Text" + columnStr + ")";
-                dap.UpdateData(strs);
+                sql = "create table TMTTable(Id AUTOINCREMENT(0,1),TypeName Text" + columnStr + ")";
+                dap.UpdateData(sql);
             }
-            strs = string.Format("select * from TMTTable where TypeName='{0}'", SeriesId);
-            intreutrn = dap.QueryInfo(strs, ref Dt);
+            sql = string.Format("select * from TMTTable where TypeName='{0}'", SeriesId);
+            result = dap.QueryInfo(sql, ref Dt);
 
-            float[] Pertable = new float[256];
             try
             {
                 for (int i = 0; i < 256; i++)
@@ -680,7 +678,6 @@ namespace JalviLix
                     freData[i] = Convert.ToSingle(Dt.Rows[0][i + 2]);
                     // Table values are dB with 77 as the reference. A stored value of 77 leaves a
                     // point unchanged, 83 halves it (-6 dB), and 71 doubles it before the clamp.
-                    Pertable[i] = (float)Math.Pow(10, -(freData[i] - 77) / 20.000);
                     NoiseFreData[i] = (int)(NoiseFreData[i] * Math.Pow(10, -(freData[i] - 77) / 20.000));
 
                     if (NoiseFreData[i] > Hex7FFFFF)
