@@ -403,7 +403,7 @@ namespace JalviLix
             // Waits 150 ms so a whole reply can arrive before reading; a port closed meanwhile is left
             // alone. Replies are hex-encoded and added to StrRecive, which builds up across events
             // until a known frame is complete.
-            string StrTemp1 = string.Empty;
+            string hexByte = string.Empty;
             Thread.Sleep(150);
             if (!sp.IsOpen) return;
             byte[] buf = new byte[sp.BytesToRead];
@@ -411,9 +411,9 @@ namespace JalviLix
 
             foreach (byte mybyte in buf)//转换成文本
             {
-                StrTemp1 = Convert.ToString(mybyte, 16);//十六进制
-                StrTemp1 = StrTemp1.PadLeft(2, '0');
-                StrRecive += StrTemp1;
+                hexByte = Convert.ToString(mybyte, 16);//十六进制
+                hexByte = hexByte.PadLeft(2, '0');
+                StrRecive += hexByte;
 
             }
 
@@ -463,25 +463,25 @@ namespace JalviLix
 
                         case "d0":////单个电流配置写？功能改变
                             StrRecive = string.Empty;//连接一次计算
-                            byte[] Receved0s =
+                            byte[] answerD0 =
                             {
                                   0x19     };
                             // Answers the device's D0 handshake, then streams the spectrum
                             // prepared by Load_TMTFre. byteString must already be built or this
                             // throws.
-                            sp.Write(Receved0s, 0, 1);
+                            sp.Write(answerD0, 0, 1);
                             sp.Write(byteString, 0, byteString.Length);
                             break;
 
                         case "d2"://软件名称
                             StrRecive = string.Empty;//连接一次计算
-                            byte[] Receved2s =
+                            byte[] answerD2 =
                             {
                         0x06
                     };
                             // Answers the D2 handshake, then streams the 25 configuration values
                             // (75 bytes) built by Load_Config.
-                            sp.Write(Receved2s, 0, 1);
+                            sp.Write(answerD2, 0, 1);
                             sp.Write(byteString, 0, byteString.Length);
                             Thread.Sleep(5);
                             break;
@@ -700,22 +700,22 @@ namespace JalviLix
         /// <param name="atdata">处理之后的19003 256点频率数据</param>
         public void ReceiveAllData(string StrRecive, ref int[] atdata)
         {
-            int[] longdata = new int[256];
-            ArrayList arraydate = new ArrayList();
+            int[] values = new int[256];
+            ArrayList hexValues = new ArrayList();
             // Skips the 2-character header and splits the rest into 6-character (3-byte) values.
             // The last partial group, or the trailing byte, is ignored by integer division.
             for (int i = 0; i < ((StrRecive.Length - 4) / 6); i++)
             {
-                arraydate.Add(StrRecive.Substring(6 * i + 2, 6));
+                hexValues.Add(StrRecive.Substring(6 * i + 2, 6));
             }
-            if (arraydate.Count == 256)
+            if (hexValues.Count == 256)
             {
-                for (int i = 0; i < arraydate.Count; i++)
+                for (int i = 0; i < hexValues.Count; i++)
                 {
-                    longdata[i] = Convert.ToInt32(arraydate[i].ToString(), 16);
-                    if (longdata[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000
+                    values[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
+                    if (values[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000
                     {
-                        longdata[i] = Hex7FFFFF;
+                        values[i] = Hex7FFFFF;
                     }
                 }
 
@@ -724,7 +724,7 @@ namespace JalviLix
                 atdata = new int[256];  //TMT固件升级后，频率点对应关系改变
 
                 for (int i = 0; i < 256; ++i)//固件升级前200~8000Hz，md4-i 256点均匀; 固件升级后不均匀，添加耳机补偿，应用FIRMA
-                    PointDive(i, 1, longdata, ref atdata[i]);
+                    PointDive(i, 1, values, ref atdata[i]);
 
                 for (int i = 0; i < 256; i++)
                 {
@@ -894,39 +894,39 @@ namespace JalviLix
         /// <param name="Acocfg"></param>
         public void ReceiveConfig(string StrRecive, ref SelvedexConfig Acocfg)
         {
-            int[] longdata = new int[25];
-            ArrayList arraydate = new ArrayList();
+            int[] values = new int[25];
+            ArrayList hexValues = new ArrayList();
             for (int i = 0; i < ((StrRecive.Length - 4) / 6); i++)
             {
-                arraydate.Add(StrRecive.Substring(6 * i + 2, 6));
+                hexValues.Add(StrRecive.Substring(6 * i + 2, 6));
             }
-            if (arraydate.Count == 25)
+            if (hexValues.Count == 25)
             {
-                for (int i = 0; i < arraydate.Count; i++)
+                for (int i = 0; i < hexValues.Count; i++)
                 {
-                    longdata[i] = Convert.ToInt32(arraydate[i].ToString(), 16);
-                    if (longdata[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000 ？全量化约掉了？
+                    values[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
+                    if (values[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000 ？全量化约掉了？
                     {
-                        longdata[i] = Hex7FFFFF;
+                        values[i] = Hex7FFFFF;
                     }
                 }
-                Acocfg.Now_Program = longdata[0];
-                Acocfg.number_of_programs = longdata[1];
-                Acocfg.Power_On_Delay = longdata[2];
-                Acocfg.VC_Enable = longdata[3];
-                Acocfg.VC_Controltype = longdata[4];
+                Acocfg.Now_Program = values[0];
+                Acocfg.number_of_programs = values[1];
+                Acocfg.Power_On_Delay = values[2];
+                Acocfg.VC_Enable = values[3];
+                Acocfg.VC_Controltype = values[4];
                 
                 for (int i = 0; i < 4; i++)
                 {
-                    Acocfg.VC_Value[i] = longdata[5 + i];
+                    Acocfg.VC_Value[i] = values[5 + i];
                     // A level of 0 gives Log10(0). The int cast of negative infinity produces an
                     // undefined large negative number, not 0 dB.
-                    Acocfg.Ampower[i] = 90 + (int)(20.00 * Math.Log10((double)longdata[9 + i] / Hex7FFFFF));
+                    Acocfg.Ampower[i] = 90 + (int)(20.00 * Math.Log10((double)values[9 + i] / Hex7FFFFF));
               
 
-                    Acocfg.NoiseType[i] = longdata[13 + i];
-                    Acocfg.MidFre[i] = longdata[17 + i];
-                    Acocfg.WideFre[i] = longdata[21 + i];
+                    Acocfg.NoiseType[i] = values[13 + i];
+                    Acocfg.MidFre[i] = values[17 + i];
+                    Acocfg.WideFre[i] = values[21 + i];
                 }
                 // Out-of-range values read from the device are reset. Program counts fall back to
                 // 0 and the delay falls back to 1.
@@ -954,26 +954,26 @@ namespace JalviLix
         /// <param name="Acocfg"></param>
         public void ReceiveSeriesID(string StrRecive, ref SelvedexConfig Acocfg)
         {
-            int[] longdata = new int[5];
-            ArrayList arraydate = new ArrayList();
+            int[] values = new int[5];
+            ArrayList hexValues = new ArrayList();
             for (int i = 0; i < ((StrRecive.Length - 4) / 6); i++)
             {
-                arraydate.Add(StrRecive.Substring(6 * i + 2, 6));
+                hexValues.Add(StrRecive.Substring(6 * i + 2, 6));
             }
             // More than three groups is accepted, yet five are read. Exactly four groups makes
-            // arraydate[4] throw.
-            if (arraydate.Count > 3)
+            // hexValues[4] throw.
+            if (hexValues.Count > 3)
             {
                 for (int i = 0; i < 5; i++)
                 {
-                    longdata[i] = Convert.ToInt32(arraydate[i].ToString(), 16);
+                    values[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
                 }
-                Acocfg.MANF_ID = (Int16)longdata[0];
+                Acocfg.MANF_ID = (Int16)values[0];
 
-                Acocfg.MANF_reserve_1 = longdata[1];
-                Acocfg.MANF_reserve_2 = longdata[2];
-                Acocfg.MANF_reserve_3 = longdata[3];
-                Acocfg.MANF_reserve_4 = longdata[4];
+                Acocfg.MANF_reserve_1 = values[1];
+                Acocfg.MANF_reserve_2 = values[2];
+                Acocfg.MANF_reserve_3 = values[3];
+                Acocfg.MANF_reserve_4 = values[4];
             }
             else
             {
@@ -1052,16 +1052,16 @@ namespace JalviLix
             {
                 dBValue = 110;
             }
-            int[] data = new int[3];
-            data[0] = HZValue;
-            data[1] = (int)(Math.Pow(10, -(110 - dBValue) / 20.000) * Hex7FFFFF); //所项页的数据已经按照256/63归一化处理
-            data[2] = TimeValue;
+            int[] values = new int[3];
+            values[0] = HZValue;
+            values[1] = (int)(Math.Pow(10, -(110 - dBValue) / 20.000) * Hex7FFFFF); //所项页的数据已经按照256/63归一化处理
+            values[2] = TimeValue;
             // Frequency, level and duration go out as three 3-byte values in that order. A failed
             // write returns -1.
-            for (int i = 0; i < data.Length; ++i)
-                if (WriteByte(data[i]) != 0)
+            for (int i = 0; i < values.Length; ++i)
+                if (WriteByte(values[i]) != 0)
                     return -1;
-            if (data != null)
+            if (values != null)
             {
                 return 0;
             }
