@@ -236,17 +236,12 @@ namespace JalviLix
                             }
                         }
                     }
-                    searcher.Dispose();
                 }
                 return strs.ToArray();
             }
             catch
             {
                 return null;
-            }
-            finally
-            {
-                strs = null;
             }
         }
         #endregion
@@ -298,8 +293,6 @@ namespace JalviLix
                     sp.StopBits = StopBits.One;
                     sp.Parity = Parity.None;
                     sp.DataBits = 8;
-                    sp.DtrEnable = true;
-                    sp.RtsEnable = true;
                     sp.ReadTimeout = 1000;
                     sp.WriteTimeout = 1000;
                     try
