@@ -7,7 +7,7 @@ using JalviLix;
 using LORECaBL;
 using Stubs;
 
-// Runs the library's jobs as a host program would, on the device stand-in.
+// Drives the device stand-in through the library as a host program would.
 public static class Program
 {
     public static void Main()

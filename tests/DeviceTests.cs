@@ -80,7 +80,7 @@ public class DeviceTests : IDisposable
         WaitFor(() => device.Config[1] == 3);
         LetTheHandlerFinish();
         Assert.Equal(new[] { 2, 3 }, device.Config.Take(2));
-        Assert.Equal(new[] { 4204262, 838860, 265271, 8388607 }, device.Config.Skip(9).Take(4));
+        Assert.Equal(new[] { 4204262, 838860, 265271, TmtDevice.Hex7FFFFF }, device.Config.Skip(9).Take(4));
         Assert.Equal(config.MidFre, device.Config.Skip(17).Take(4));
 
         bool ran = false;
@@ -108,7 +108,7 @@ public class DeviceTests : IDisposable
         tmt.Load_TMTFre(0, 0, 0, 0, Enumerable.Range(0, 256).Select(i => i % 2 == 0 ? 70 : 90).ToArray());
         WaitFor(() => device.Spectrum[0] != TmtDevice.Hex7FFFFF);
         Assert.Equal(838860, device.Spectrum[0]);
-        Assert.Equal(8388607, device.Spectrum[1]);
+        Assert.Equal(TmtDevice.Hex7FFFFF, device.Spectrum[1]);
         Assert.Equal(tmt.PointdB, device.Spectrum);
     }
 

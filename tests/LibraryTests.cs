@@ -48,7 +48,7 @@ public class LibraryTests : IDisposable
         tmt.Load_TMTFre(0, 0, 0, 0, beq);
         DataTable dt = null;
         Assert.Equal(0, new DataAccesscs(DataAccesscs.DataPath).QueryInfo("select * from TMTTable", ref dt));
-        Assert.All(tmt.PointdB, v => Assert.Equal(8388607, v));
+        Assert.All(tmt.PointdB, v => Assert.Equal(SelvedexTMT.Hex7FFFFF, v));
 
         using (SqliteConnection conn = new SqliteConnection("Data Source=" + DataAccesscs.DataPath))
         using (SqliteCommand cmd = conn.CreateCommand())
