@@ -693,7 +693,7 @@ namespace JalviLix
         /// <param name="atdata">处理之后的19003 256点频率数据</param>
         public void ReceiveAllData(string StrRecive, ref int[] atdata)
         {
-            int[] values = new int[256];
+            int[] longdata = new int[256];
             ArrayList hexValues = new ArrayList();
             // Skips the 2-character header and splits the rest into 6-character (3-byte) values.
             // The last partial group, or the trailing byte, is ignored by integer division.
@@ -705,10 +705,10 @@ namespace JalviLix
             {
                 for (int i = 0; i < hexValues.Count; i++)
                 {
-                    values[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
-                    if (values[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000
+                    longdata[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
+                    if (longdata[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000
                     {
-                        values[i] = Hex7FFFFF;
+                        longdata[i] = Hex7FFFFF;
                     }
                 }
 
@@ -717,7 +717,7 @@ namespace JalviLix
                 atdata = new int[256];  //TMT固件升级后，频率点对应关系改变
 
                 for (int i = 0; i < 256; ++i)//固件升级前200~8000Hz，md4-i 256点均匀; 固件升级后不均匀，添加耳机补偿，应用FIRMA
-                    PointDive(i, 1, values, ref atdata[i]);
+                    PointDive(i, 1, longdata, ref atdata[i]);
 
                 for (int i = 0; i < 256; i++)
                 {
@@ -887,7 +887,7 @@ namespace JalviLix
         /// <param name="Acocfg"></param>
         public void ReceiveConfig(string StrRecive, ref SelvedexConfig Acocfg)
         {
-            int[] values = new int[25];
+            int[] longdata = new int[25];
             ArrayList hexValues = new ArrayList();
             for (int i = 0; i < ((StrRecive.Length - 4) / 6); i++)
             {
@@ -897,29 +897,29 @@ namespace JalviLix
             {
                 for (int i = 0; i < hexValues.Count; i++)
                 {
-                    values[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
-                    if (values[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000 ？全量化约掉了？
+                    longdata[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
+                    if (longdata[i] > Hex7FFFFF)//设备内部预留6dB余量，余量为512000 ？全量化约掉了？
                     {
-                        values[i] = Hex7FFFFF;
+                        longdata[i] = Hex7FFFFF;
                     }
                 }
-                Acocfg.Now_Program = values[0];
-                Acocfg.number_of_programs = values[1];
-                Acocfg.Power_On_Delay = values[2];
-                Acocfg.VC_Enable = values[3];
-                Acocfg.VC_Controltype = values[4];
+                Acocfg.Now_Program = longdata[0];
+                Acocfg.number_of_programs = longdata[1];
+                Acocfg.Power_On_Delay = longdata[2];
+                Acocfg.VC_Enable = longdata[3];
+                Acocfg.VC_Controltype = longdata[4];
                 
                 for (int i = 0; i < 4; i++)
                 {
-                    Acocfg.VC_Value[i] = values[5 + i];
+                    Acocfg.VC_Value[i] = longdata[5 + i];
                     // A level of 0 gives Log10(0). The int cast of negative infinity produces an
                     // undefined large negative number, not 0 dB.
-                    Acocfg.Ampower[i] = 90 + (int)(20.00 * Math.Log10((double)values[9 + i] / Hex7FFFFF));
+                    Acocfg.Ampower[i] = 90 + (int)(20.00 * Math.Log10((double)longdata[9 + i] / Hex7FFFFF));
               
 
-                    Acocfg.NoiseType[i] = values[13 + i];
-                    Acocfg.MidFre[i] = values[17 + i];
-                    Acocfg.WideFre[i] = values[21 + i];
+                    Acocfg.NoiseType[i] = longdata[13 + i];
+                    Acocfg.MidFre[i] = longdata[17 + i];
+                    Acocfg.WideFre[i] = longdata[21 + i];
                 }
                 // Out-of-range values read from the device are reset. Program counts fall back to
                 // 0 and the delay falls back to 1.
@@ -947,7 +947,7 @@ namespace JalviLix
         /// <param name="Acocfg"></param>
         public void ReceiveSeriesID(string StrRecive, ref SelvedexConfig Acocfg)
         {
-            int[] values = new int[5];
+            int[] longdata = new int[5];
             ArrayList hexValues = new ArrayList();
             for (int i = 0; i < ((StrRecive.Length - 4) / 6); i++)
             {
@@ -959,14 +959,14 @@ namespace JalviLix
             {
                 for (int i = 0; i < 5; i++)
                 {
-                    values[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
+                    longdata[i] = Convert.ToInt32(hexValues[i].ToString(), 16);
                 }
-                Acocfg.MANF_ID = (Int16)values[0];
+                Acocfg.MANF_ID = (Int16)longdata[0];
 
-                Acocfg.MANF_reserve_1 = values[1];
-                Acocfg.MANF_reserve_2 = values[2];
-                Acocfg.MANF_reserve_3 = values[3];
-                Acocfg.MANF_reserve_4 = values[4];
+                Acocfg.MANF_reserve_1 = longdata[1];
+                Acocfg.MANF_reserve_2 = longdata[2];
+                Acocfg.MANF_reserve_3 = longdata[3];
+                Acocfg.MANF_reserve_4 = longdata[4];
             }
             else
             {
