@@ -283,10 +283,9 @@ namespace JalviLix
                     }
                     sp.ReadBufferSize = 8192;
                     sp.WriteBufferSize = 8192;
-                    // Initialize also subscribes this handler. Removing it first keeps one
-                    // subscription, so sp_DataReceived runs once for each reply.
-                    sp.DataReceived -= new SerialDataReceivedEventHandler(sp_DataReceived);
-                    sp.DataReceived += new SerialDataReceivedEventHandler(sp_DataReceived);
+                    // Initialize removes the handler before adding it, so sp_DataReceived runs once
+                    // for each reply however often either is called.
+                    Initialize();
                     sp.BaudRate = 19200;
                     sp.RtsEnable = true;
                     sp.DtrEnable = true;
